@@ -1,0 +1,9 @@
+using System;
+
+namespace Olfactometer
+{
+	/// <summary>
+	/// Delegate to receive feedback from actor hardware
+	/// </summary>
+	public delegate void ActorFeedbackHandler(ActorFeedbackEventArgs e);
+}

@@ -1,0 +1,6 @@
+namespace VirtualDevice
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
