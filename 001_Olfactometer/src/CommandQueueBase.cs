@@ -23,15 +23,17 @@ namespace Olfactometer
             // no subscriber are dropped.
             ActorFeedback?.Invoke(this, e);
         }
-        protected void OnDeviceErrorEvent(DeviceStateEventArgs e)
+        protected void OnDeviceErrorEvent(Base.DeviceStateEventArgs e)
         {
             DeviceState?.Invoke(this, e);
         }
 
-        public event EventHandler<DeviceStateEventArgs> DeviceState;
+        public event EventHandler<Base.DeviceStateEventArgs> DeviceState;
 
         public abstract void Enqueue(object sender, CommandEventArgs e);
 
         public abstract Task Init(IPAddress remote);
+
+        public abstract void Dispose();
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Olfactometer.Motors;
 
 namespace Olfactometer
 {
@@ -15,7 +16,7 @@ namespace Olfactometer
 	/// </summary>
 	public interface IDeviceStateSupplier
 	{
-		event System.EventHandler<DeviceStateEventArgs> DeviceState;
+		event System.EventHandler<Base.DeviceStateEventArgs> DeviceState;
 	}
 
     /// <summary>

@@ -1,6 +1,9 @@
 using Newtonsoft.Json;
 using Olfactometer.Data;
 using Olfactometer.Evo;
+using Olfactometer.Motors;
+using Olfactometer.PowerOutputs;
+using Olfactometer.TouchInterface;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -15,7 +18,7 @@ namespace Olfactometer
     {
         public event PropertyChangedEventHandler PropertyChanged;
         public event EventHandler<MotorStatusEventArgs> MotorStatusChanged;
-        public event EventHandler<DeviceStateEventArgs> DeviceState;
+        public event EventHandler<Base.DeviceStateEventArgs> DeviceState;
         internal CommandQueueBase CommandQueue { get; set; }
         public VirtualSeatService VirtualSeatService { get; set; }
 
@@ -71,21 +74,21 @@ namespace Olfactometer
             //
             // Dilution 1 & 2
             //
-            Dilution1 = new EvoMotorBase { Descriptor = devRecord.Dilution1, Type = MotorType.Dilution1, InvertFlow = true, StepMap = new[] { 0, 1600, 3200, 4800, 6400, 8000, 9600, 11200 }.ToList()  };
-            Dilution2 = new EvoMotorBase { Descriptor = devRecord.Dilution2, Type = MotorType.Dilution2, InvertFlow = true, StepMap = new[] { 0, 1600, 3200, 4800, 6400, 8000, 9600, 11200 }.ToList()  };
+            Dilution1 = new EvoMotorBase { Descriptor = devRecord.Dilution1, Type = Motors.MotorType.Dilution1, InvertFlow = true, StepMap = new[] { 0, 1600, 3200, 4800, 6400, 8000, 9600, 11200 }.ToList()  };
+            Dilution2 = new EvoMotorBase { Descriptor = devRecord.Dilution2, Type = Motors.MotorType.Dilution2, InvertFlow = true, StepMap = new[] { 0, 1600, 3200, 4800, 6400, 8000, 9600, 11200 }.ToList()  };
 
             List<int> panelStepMap = new List<int>();
 
             //
             // Panel Stepper
             //
-            if (devRecord.Variant == DeviceVariant.EVOLUTION)
+            if (devRecord.Variant == Data.DeviceVariant.Evolution)
             {
             // Six panel positions at 12800/6 steps each, rounded down: 2133.3 becomes 2133 and
             // 8533.3 becomes 8533. Both variants use this same map.
             panelStepMap .AddRange(new []{ 0, 2133, 4266, 6400, 8533, 10666});
             }
-            else if (devRecord.Variant == DeviceVariant.EVO_EIGHT)
+            else if (devRecord.Variant == Data.DeviceVariant.EvoEight)
             {
                 panelStepMap .AddRange( new [] { 0, 2133, 4266, 6400, 8533, 10666 });
             }
@@ -95,8 +98,8 @@ namespace Olfactometer
                 throw new ArgumentException($"unknown device variant/type {devRecord.Variant}");
             }
 
-            PanelStepper = new EvoPanelMotor { Descriptor = devRecord.PanelStepper, Type = MotorType.Panel, StepMap  = panelStepMap };
-            Device.Logger.Info($"Device Type is {Enum.GetName(typeof(DeviceVariant), devRecord.Variant ) }" );
+            PanelStepper = new EvoPanelMotor { Descriptor = devRecord.PanelStepper, Type = Motors.MotorType.Panel, StepMap  = panelStepMap };
+            Device.Logger.Info($"Device Type is {Enum.GetName(typeof(Data.DeviceVariant), devRecord.Variant ) }" );
 
             
             var dil1 = string.Join(",", Dilution1.StepMap.Select(x => x.ToString()));
@@ -133,7 +136,7 @@ namespace Olfactometer
             // Panel Select
             //
             PanelSelect = new EvoPanelSelect(PanelStepper);
-            PanelSelect.Setup(devRecord.PanelCount, devRecord.Type);
+            PanelSelect.Setup(devRecord);
 
             //
             // Dilution Stages
@@ -191,16 +194,16 @@ namespace Olfactometer
             MotorStatusChanged?.Invoke(sender, e);
         }
       
-        public IStepperMotor Dilution1 { get; set; }
-        public IStepperMotor Dilution2 { get; set; }
-        public IStepperMotor PanelStepper { get; set; }
+        public Motors.IStepperMotor Dilution1 { get; set; }
+        public Motors.IStepperMotor Dilution2 { get; set; }
+        public Motors.IStepperMotor PanelStepper { get; set; }
 
         protected void OnPanelIndexChanged(object sender, PanelIndexChangedEventArgs e)
         {
             CurrentPanel = e.NewPanelIndex;
         }
 
-        protected void OnDeviceError(DeviceStateEventArgs e) => DeviceState?.Invoke(this,e);
+        protected void OnDeviceError(Base.DeviceStateEventArgs e) => DeviceState?.Invoke(this,e);
 
         void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
         {

@@ -15,15 +15,15 @@ namespace VirtualDevice
         {
             // The embedded device description is stored as UTF-8 JSON bytes.
             var devJson = Encoding.UTF8.GetString(VirtualDevice.Properties.Resources.evo);
-            Reconfigure(JsonConvert.DeserializeObject<Olfactometer.DeviceRecord>(devJson));
+            Reconfigure(JsonConvert.DeserializeObject<Olfactometer.Data.DeviceRecord>(devJson));
         }
 
-        public Olfactometer.DeviceRecord DeviceRecord { get; private set; }
+        public Olfactometer.Data.DeviceRecord DeviceRecord { get; private set; }
 
         /// <summary>
         /// deviceRecord must not be null, because every property reads through it.
         /// </summary>
-        public void Reconfigure(Olfactometer.DeviceRecord deviceRecord)
+        public void Reconfigure(Olfactometer.Data.DeviceRecord deviceRecord)
         {
             DeviceRecord = deviceRecord;
 
@@ -198,7 +198,7 @@ namespace VirtualDevice
 
         public System.Collections.Generic.List<AnalogInViewModel> AnalogInputs { get; private set; } = new System.Collections.Generic.List<AnalogInViewModel>();
 
-        public void ConfigureOutputs(Olfactometer.DeviceRecord devRec)
+        public void ConfigureOutputs(Olfactometer.Data.DeviceRecord devRec)
         {
             // Bank 2 entries become switchable outputs and bank 5 entries become analog inputs.
             // Both lists are replaced rather than refilled, and List raises no collection events,

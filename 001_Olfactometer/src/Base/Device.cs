@@ -1,12 +1,13 @@
-using Olfactometer.Data;
 using Olfactometer.Evo;
-using Olfactometer.Motors;
 using Olfactometer.PowerOutputs;
 using Olfactometer.TouchInterface;
 using System.Net;
 
 namespace Olfactometer.Base
 {
+    using Olfactometer.Data;
+    using Olfactometer.Motors;
+
     /// <summary>
     /// Owns the motors, outputs, seat aggregate and command queue built by ConfigureEvo; they stay
     /// null until it has run.
@@ -79,7 +80,7 @@ namespace Olfactometer.Base
         /// <summary>
         /// Feedback from the queue carries its own handler, and the device only invokes it.
         /// </summary>
-        protected void OnActorFeedback(object sender, ActorFeedbackEventArgs e)
+        protected void OnActorFeedback(object sender, Olfactometer.ActorFeedbackEventArgs e)
         {
 
             e.FeedbackHandler.Invoke(e);

@@ -4,7 +4,6 @@ using Olfactometer.Data;
 using Olfactometer.Evo;
 using Olfactometer.Motors;
 using Olfactometer.PowerOutputs;
-using Olfactometer.Util;
 
 namespace Olfactometer.Base
 {

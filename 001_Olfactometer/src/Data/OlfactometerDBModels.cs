@@ -23,7 +23,7 @@ namespace Olfactometer.Data
             var cll = JsonConvert.DeserializeObject<List<SingleCalibration>>(Json_Data);
             foreach (var sc in cll)
             {
-                ret[sc.ID] = sc;
+                ret[sc.Id] = sc;
             }
             return ret;
         }

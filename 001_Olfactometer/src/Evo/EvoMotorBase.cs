@@ -8,6 +8,8 @@ using Olfactometer;
 
 namespace Olfactometer.Evo
 {
+    using Olfactometer.Motors;
+
     /// <summary>
     /// Individual Motor class, talks to TMCL directly 
     /// </summary>
@@ -26,6 +28,8 @@ namespace Olfactometer.Evo
    
 
         public virtual bool InvertFlow { get; set; } // basic, non-panel motors can invert
+
+        public event EventHandler<Base.DeviceStateEventArgs> DeviceState;
 
         public EvoMotorBase()
         {
@@ -55,8 +59,33 @@ namespace Olfactometer.Evo
                     MotorOrBank = WiredTo,
                     Value = mp
                 };
+                EnqueueMove(mp, cmd);
+            }
+            else
+            {
+                Logger.Warn($"Unknown step {moveToStep} for {Name}");
+            }
 
+        }
 
+        /// <summary>
+        /// Moves by step steps from the current position; inverted motors turn the other way.
+        /// </summary>
+        public void MoveToRelative(int step)
+        {
+            var mp = PositionMicroSteps + (InvertFlow ? -MicroFromStep(step) : MicroFromStep(step));
+            var cmd = new TMCLCommand
+            {
+                CommandID = TMCL_COMMAND.MOVE_TO_POSITION,
+                Type = 0,
+                MotorOrBank = WiredTo,
+                Value = mp
+            };
+            EnqueueMove(mp, cmd);
+        }
+
+        private void EnqueueMove(int mp, TMCLCommand cmd)
+        {
                 // The lock and the "Count == 1" check together mean only the first queued item
                 // starts a move; later items wait until the feedback handler dequeues the running
                 // one.
@@ -69,12 +98,6 @@ namespace Olfactometer.Evo
                     // if this is the first thing in queue
                     if (_targetQueue.Count == 1) HandleQueue();
                 }
-            }
-            else
-            {
-                Logger.Warn($"Unknown step {moveToStep} for {Name}");
-            }
-
         }
 
         /// <summary>
@@ -178,6 +201,11 @@ namespace Olfactometer.Evo
                             // wrong direction or turning in cirlces?
                             OnMotorStatusChanged(new MotorStatusEventArgs(Type, step, MotorStatus.Failed));
                         }
+                        DeviceState?.Invoke(this, new Base.DeviceStateEventArgs
+                        {
+                            Message = $"{Name} makes no progress towards {CurrentTargetMicrosteps}, at {reply.Value}",
+                            Severity = Base.DeviceStateSeverity.Warning
+                        });
 
                     }
                 }

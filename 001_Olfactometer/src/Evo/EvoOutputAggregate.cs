@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using Olfactometer.PowerOutputs;
 
 namespace Olfactometer.Evo
 {

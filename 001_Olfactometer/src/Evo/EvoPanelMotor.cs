@@ -5,6 +5,8 @@ using System.Diagnostics;
 
 namespace Olfactometer.Evo
 {
+    using Olfactometer.Motors;
+
     public class EvoPanelMotor : EvoMotorBase
     {
         public override bool InvertFlow
@@ -24,7 +26,7 @@ namespace Olfactometer.Evo
             PanelMotorMapping ret;
             lock (_lock)
             {
-                int off = dir == MovementDirection.CW ? 1 : -1;
+                int off = dir == MovementDirection.Clockwise ? 1 : -1;
                 // Wraps around the mapping list in both directions; for example index 0 going CCW
                 // with 4 mappings gives 3.
                 int next = ((panelIndex + off) % mappings.Count);

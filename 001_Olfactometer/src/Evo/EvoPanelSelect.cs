@@ -2,6 +2,8 @@ using System;
 
 namespace Olfactometer.Evo
 {
+    using Olfactometer.Motors;
+
     public class EvoPanelSelect : PanelSelectBase
     {
         public EvoPanelSelect(IStepperMotor panelMotor) : base(panelMotor)
@@ -11,36 +13,38 @@ namespace Olfactometer.Evo
         /// <summary>
         /// Clears the old mappings first, so an unknown type throws and leaves an empty list.
         /// </summary>
-        public override void Setup(int pCount, string deviceType)
+        public override void Setup(Data.DeviceRecord deviceRecord) => Setup(deviceRecord.PanelCount, deviceRecord.Type);
+
+        public void Setup(int pCount, string deviceType)
         {
             PanelMotorMappings.Clear();
             Logger.Info($"PanelCount changed to {pCount}, device type is {deviceType}, remapping seats");
             // For the EVOLUTION variant, panel counts other than 2, 4 or 6 add no mappings and
             // raise no error.
-            if (deviceType.Equals(DeviceVariant.EVOLUTION.ToString(), StringComparison.InvariantCultureIgnoreCase))
+            if (deviceType.Equals(Data.DeviceVariant.Evolution.ToString(), StringComparison.InvariantCultureIgnoreCase))
             {
                 if (pCount == 2)
                 {
-                    // Motor positions swap within each pair (index 0 maps to position 1); the list
-                    // order also sets the sequence MoveNext steps through.
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 0, motorPosition: 1, left: 0));
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 1, motorPosition: 0, left: 3));
+                    // Each entry is sample seat, reference seat, motor position (seat 0 faces seat
+                    // 1 at position 0); the list order also sets the sequence MoveNext steps through.
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 0, reference: 1, motor: 0));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 1, reference: 0, motor: 3));
                 }
                 else if (pCount == 4)
                 {
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 0, motorPosition: 1, left: 0));
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 2, motorPosition: 3, left: 1));
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 1, motorPosition: 0, left: 3));
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 3, motorPosition: 2, left: 4));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 0, reference: 1, motor: 0));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 2, reference: 3, motor: 1));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 1, reference: 0, motor: 3));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 3, reference: 2, motor: 4));
                 }
                 else if (pCount == 6)
                 {
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 0, motorPosition: 1, left: 0));
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 2, motorPosition: 3, left: 1));
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 4, motorPosition: 5, left: 2));
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 1, motorPosition: 0, left: 3));
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 3, motorPosition: 2, left: 4));
-                    PanelMotorMappings.Add(new PanelMotorMapping(index: 5, motorPosition: 4, left: 5));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 0, reference: 1, motor: 0));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 2, reference: 3, motor: 1));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 4, reference: 5, motor: 2));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 1, reference: 0, motor: 3));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 3, reference: 2, motor: 4));
+                    PanelMotorMappings.Add(new PanelMotorMapping(sample: 5, reference: 4, motor: 5));
                 }
             }
             else if (deviceType.Equals("TO8 Evolution", StringComparison.InvariantCultureIgnoreCase))

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Linq;
+using Olfactometer.TouchInterface;
 
 namespace Olfactometer.Evo
 {
@@ -111,7 +112,7 @@ namespace Olfactometer.Evo
             _seatComm.Broadcast(serial, wait);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             _seatComm.BroadcastReplyEvent -= BroadcastReply;
             _seatComm.ButtonEvent -= OnButtonEvent;

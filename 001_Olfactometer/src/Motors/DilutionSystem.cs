@@ -191,7 +191,7 @@ public class DilutionSystem
     /// Rebuilds all sets from scratch. Entries whose ID is not in KnownDilutionSettings are logged
     /// and skipped.
     /// </summary>
-    public void FromRealData(Dictionary<int, SingleCalibration> calibSet,
+    public void FromRealData(Dictionary<int, Data.SingleCalibration> calibSet,
         Dictionary<string, IEnumerable<PerMethodSingleCalibration>> perMethodSets = null)
     {
         SingleMaskSet.Clear();

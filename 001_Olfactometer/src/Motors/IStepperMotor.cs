@@ -1,6 +1,5 @@
 using Olfactometer.Base;
 using Olfactometer.Evo;
-using Olfactometer.Util;
 
 namespace Olfactometer.Motors
 {

@@ -87,6 +87,11 @@ public abstract class MotorBase : IActor, INotifyPropertyChanged
     }
 
     /// <summary>
+    /// whether the motor's encoder is used
+    /// </summary>
+    public bool EnableEncoder { get; set; }
+
+    /// <summary>
     /// the current target in micro steps
     /// </summary>
     protected int CurrentTargetMicrosteps { get; set; }
@@ -191,12 +196,12 @@ public abstract class MotorBase : IActor, INotifyPropertyChanged
     /// <summary>
     /// the synchronization queue
     /// </summary>
-    protected readonly Queue<MotorQueueItem> TargetQueue = new();
+    protected readonly Queue<MotorQueueItem> _targetQueue = new();
 
     /// <summary>
     /// the lock object
     /// </summary>
-    protected readonly object Lock = new();
+    protected readonly object _lock = new();
 
     /// <summary>
     /// default

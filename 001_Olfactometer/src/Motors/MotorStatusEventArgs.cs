@@ -40,7 +40,7 @@ namespace Olfactometer.Motors
         /// <param name="status">the status of the motor</param>
         /// <param name="microSteps">the micro step of the motor</param>
         /// <param name="encoder">the encoder</param>
-        public MotorStatusEventArgs(MotorType type, int step, MotorStatus status, int microSteps, int encoder)
+        public MotorStatusEventArgs(MotorType type, int step, MotorStatus status, int microSteps = 0, int encoder = 0)
         {
             // The constructor takes status third and micro steps fourth, unlike the field order.
             // Keep callers' argument order in mind.

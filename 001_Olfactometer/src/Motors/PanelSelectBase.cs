@@ -105,7 +105,7 @@ public abstract class PanelSelectBase
     ///</summary>
     public PanelMotorMapping PeekNext(MovementDirection dir)
     {
-        var direction = dir == MovementDirection.Up ? 1 : -1;//if moveDirection = 0 (Up) ? direction = 1 : moveDirection != 0 (Down) ? direction = -1;
+        var direction = dir == MovementDirection.Clockwise ? 1 : -1;//if moveDirection = 0 (Up) ? direction = 1 : moveDirection != 0 (Down) ? direction = -1;
         // With 4 mappings at index 0 moving Down, -1 % 4 = -1, corrected to 3.
         var nextIndex = (PanelIndex +  direction) % PanelMotorMappings.Count;
 
