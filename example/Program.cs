@@ -1,6 +1,6 @@
 // The library's example: configures an Olfactometer.Device from a device record against the
 // board at the record's address and shows what comes back from each job.
-// Usage: Example [device-record.json]
+// Usage: Example [device-record.json] [seconds to listen for seat buttons, default 10]
 using System.Net;
 using Newtonsoft.Json;
 
@@ -61,6 +61,15 @@ Console.WriteLine(read.Task.IsCompleted ? $"memory cell {read.Task.Result.Cell} 
 Console.WriteLine("panel to seat 2:");
 await Moved(() => device.PanelSelect.MoveTo(2), MotorType.Panel);
 Console.WriteLine($"  current panel: {device.CurrentPanel}");
+
+device.SeatAggregate.SeatButtonPressedEvent += (s, e) => Console.WriteLine($"seat {e.Seat}: button {e.Button}");
+device.SeatAggregate.DiscoverSeats(record.Serial);
+await Task.Delay(1500);
+device.UpdateSeatAvailability();
+Console.WriteLine($"seats found: {string.Join("; ", device.SeatAggregate.Seats)}");
+var listen = args.Length > 1 ? int.Parse(args[1]) : 10;
+Console.WriteLine($"listening {listen} s for seat buttons");
+await Task.Delay(TimeSpan.FromSeconds(listen));
 
 device.Disconnect();
 Console.WriteLine("disconnected");
