@@ -70,9 +70,10 @@ namespace Olfactometer.Evo
                     try
                     {
                         // The seat is added only after the connection succeeds; on failure it is
-                        // logged and left out.
+                        // logged and left out. Replies of several seats connect at once, so the
+                        // list is locked while adding.
                         await _seatComm.Connect(sd);
-                        Seats.Add(sd);
+                        lock (Seats) Seats.Add(sd);
                     }
                     catch (Exception exp)
                     {
