@@ -52,14 +52,7 @@ namespace Olfactometer.Evo
                 // Inverted motors turn the other way, so the microstep target is negated and lands
                 // on the negative side of zero.
                 if (InvertFlow) mp = -mp;
-                var cmd = new TMCLCommand
-                {
-                    CommandID = TMCL_COMMAND.MOVE_TO_POSITION,
-                    Type = 0,
-                    MotorOrBank = WiredTo,
-                    Value = mp
-                };
-                EnqueueMove(mp, cmd);
+                EnqueueMove(mp);
             }
             else
             {
@@ -73,19 +66,21 @@ namespace Olfactometer.Evo
         /// </summary>
         public void MoveToRelative(int step)
         {
-            var mp = PositionMicroSteps + (InvertFlow ? -MicroFromStep(step) : MicroFromStep(step));
-            var cmd = new TMCLCommand
-            {
-                CommandID = TMCL_COMMAND.MOVE_TO_POSITION,
-                Type = 0,
-                MotorOrBank = WiredTo,
-                Value = mp
-            };
-            EnqueueMove(mp, cmd);
+            EnqueueMove(PositionMicroSteps + (InvertFlow ? -MicroFromStep(step) : MicroFromStep(step)));
         }
 
-        private void EnqueueMove(int mp, TMCLCommand cmd)
+        /// <summary>
+        /// Queues a move to the microstep target mp.
+        /// </summary>
+        private void EnqueueMove(int mp)
         {
+                var cmd = new TMCLCommand
+                {
+                    CommandID = TMCL_COMMAND.MOVE_TO_POSITION,
+                    Type = 0,
+                    MotorOrBank = WiredTo,
+                    Value = mp
+                };
                 // The lock and the "Count == 1" check together mean only the first queued item
                 // starts a move; later items wait until the feedback handler dequeues the running
                 // one.
