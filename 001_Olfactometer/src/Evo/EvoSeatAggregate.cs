@@ -12,6 +12,8 @@ namespace Olfactometer.Evo
 
         private readonly PanelPortCommunication _seatComm;
 
+        private readonly HashSet<SeatDescriptor> _connecting = new HashSet<SeatDescriptor>();
+
         public bool SkipSerialCheck { get; set; }
 
         public EvoSeatAggregate(IPAddress address=null)
@@ -59,8 +61,11 @@ namespace Olfactometer.Evo
             if (e.Serial.Equals(DeviceSerial) || SkipSerialCheck)
             {
                 var sd = new SeatDescriptor { Seat = e.Seat, Host = e.Host, Serial = e.Serial };
-                // Seats.Contains depends on how SeatDescriptor defines equality.
-                if (Seats.Contains(sd))
+                // A seat already in Seats, or one whose connection is still being made, is a
+                // duplicate (SeatDescriptor equality: seat, host and serial).
+                bool duplicate;
+                lock (Seats) duplicate = Seats.Contains(sd) || !_connecting.Add(sd);
+                if (duplicate)
                 {
                     Logger.Warn($"duplicate seat {sd}");
                 }
@@ -78,6 +83,10 @@ namespace Olfactometer.Evo
                     catch (Exception exp)
                     {
                         Logger.Error($"failed to connect to {sd}, {exp.Message}");
+                    }
+                    finally
+                    {
+                        lock (Seats) _connecting.Remove(sd);
                     }
                 }
 
