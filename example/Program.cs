@@ -14,6 +14,7 @@ Console.WriteLine($"device record {record}");
 
 var device = new Olfactometer.Device();
 await device.ConfigureEvo(record, IPAddress.Loopback);
+device.DeviceState += (s, e) => Console.WriteLine($"device state {e.Severity}: {e.Message}");
 
 // Waits until every motor of the given types has reported Success or Failed.
 async Task Moved(Action move, params MotorType[] motors)

@@ -60,13 +60,14 @@ namespace Olfactometer
                     {
                         ReportError($"no reply to {e.Command}", Base.DeviceStateSeverity.Warning);
                     }
-                    else if (reply.Status != TMCL_STATUS.SUCCESS && reply.Status != TMCL_STATUS.COMMAND_LOADED)
+                    else
                     {
-                        ReportError($"board replied {reply.Status} to {e.Command}", Base.DeviceStateSeverity.Warning);
-                    }
-                    else if (e.FeedbackHandler != null)
-                    {
-                        OnActorFeedback(new ActorFeedbackEventArgs(e.Initiator, reply, e.FeedbackHandler));
+                        if (reply.Status != TMCL_STATUS.SUCCESS && reply.Status != TMCL_STATUS.COMMAND_LOADED)
+                            ReportError($"board replied {reply.Status} to {e.Command}", Base.DeviceStateSeverity.Warning);
+                        // whatever its status, a reply goes to its command's handler, which may
+                        // keep track of the commands it is waiting for
+                        if (e.FeedbackHandler != null)
+                            OnActorFeedback(new ActorFeedbackEventArgs(e.Initiator, reply, e.FeedbackHandler));
                     }
                 }
             }

@@ -170,6 +170,12 @@ namespace Olfactometer
             Memory.CommandEvent += CommandQueue.Enqueue;
             Outputs.CommandEvent += CommandQueue.Enqueue;
 
+            CommandQueue.DeviceState += DeviceStateEvent;
+            Dilution1.DeviceState += DeviceStateEvent;
+            Dilution2.DeviceState += DeviceStateEvent;
+            PanelStepper.DeviceState += DeviceStateEvent;
+            SeatAggregate.DeviceState += DeviceStateEvent;
+
             MetaData = devRecord;
             // PanelCount reads from _record, so replacing MetaData changes it too, but the
             // MetaData setter only raises "MetaData"; this raises the second notification.
@@ -203,6 +209,8 @@ namespace Olfactometer
             CurrentPanel = e.NewPanelIndex;
         }
 
+        private void DeviceStateEvent(object sender, Base.DeviceStateEventArgs e) => OnDeviceError(e);
+
         protected void OnDeviceError(Base.DeviceStateEventArgs e) => DeviceState?.Invoke(this,e);
 
         void NotifyPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
@@ -230,6 +238,11 @@ namespace Olfactometer
                 Dilution1.MotorStatusChanged -= OnMotorStatusChangedEvent;
                 Dilution2.MotorStatusChanged -= OnMotorStatusChangedEvent;
                 PanelStepper.MotorStatusChanged -= OnMotorStatusChangedEvent;
+                CommandQueue.DeviceState -= DeviceStateEvent;
+                Dilution1.DeviceState -= DeviceStateEvent;
+                Dilution2.DeviceState -= DeviceStateEvent;
+                PanelStepper.DeviceState -= DeviceStateEvent;
+                SeatAggregate.DeviceState -= DeviceStateEvent;
                 // Nulled only after its CommandEvent handler was removed above, since
                 // unsubscribing through a null reference would throw.
                 DilutionSystem = null;

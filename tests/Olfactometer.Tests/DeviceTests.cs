@@ -66,4 +66,23 @@ public class DeviceTests : BoardTest
         Assert.Equal(Motors.MotorStatus.Pending, statuses[0].Status);
         Assert.Contains("no progress", Assert.Single(reports).Message);
     }
+
+    [Fact]
+    public async Task AFailedReadIsReportedOnTheDeviceAndTheNextReadLandsInItsOwnInput()
+    {
+        var record = Record();
+        record.Outputs.Add(new PowerOutputs.Output { Name = "Flow", Wired = 6, Bank = 5 });
+        var device = await Connect(record);
+        var reports = new List<Base.DeviceStateEventArgs>();
+        device.DeviceState += (s, e) => reports.Add(e);
+
+        device.Outputs.GetAnalogOutput(6); // the board has no wire 6
+        Assert.True(Until(() => reports.Count == 1));
+        Assert.Contains("TYPE_ERROR", reports[0].Message);
+
+        Board.AnalogInputs[0] = 845;
+        device.Outputs.GetAnalogOutput(0);
+        Assert.True(Until(() => device.Outputs.Inputs.Single(i => i.Name == "Pressure").Value == 845));
+        Assert.NotEqual(845, device.Outputs.Inputs.Single(i => i.Name == "Flow").Value);
+    }
 }

@@ -40,21 +40,21 @@ public class QueueTests : BoardTest
     }
 
     [Fact]
-    public async Task AnErrorStatusAndALostConnectionAreReported()
+    public async Task AnErrorStatusIsReportedAndItsReplyHandedOnAndALostConnectionIsReported()
     {
         var queue = await Queue();
-        var handled = false;
-        queue.ActorFeedback += (s, e) => handled = true;
+        TMCL_STATUS? handled = null;
+        queue.ActorFeedback += (s, e) => handled = e.Reply.Status;
 
         queue.Enqueue(this, new CommandEventArgs(new TMCLCommand { CommandID = TMCL_COMMAND.REF_SEARCH }, null, e => { }));
         Assert.True(Until(() => _reports.Count == 1));
         Assert.Contains("INVALID_COMMAND", _reports[0].Message);
         Assert.Equal(Base.DeviceStateSeverity.Warning, _reports[0].Severity);
+        Assert.True(Until(() => handled == TMCL_STATUS.INVALID_COMMAND));
 
         Board.DropConnections();
         Assert.True(Until(() => _reports.Count == 2));
         Assert.Equal(Base.DeviceStateSeverity.Fatal, _reports[1].Severity);
-        Assert.False(handled);
     }
 
     [Fact]
