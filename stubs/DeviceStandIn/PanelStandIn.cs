@@ -43,25 +43,23 @@ public class PanelStandIn : IDisposable
             listener.Start();
             _ = Task.Run(() => Accept(seat, listener));
         }
-        // its own thread, as a panel answers whatever load the library's process is under
-        new Thread(Discover) { IsBackground = true }.Start();
+        _ = Task.Run(Discover);
         Log($"panels of seats {string.Join(",", Seats)} ready, serial {Serial}");
     }
 
-    private void Discover()
+    private async Task Discover()
     {
         try
         {
             while (true)
             {
-                var from = new IPEndPoint(IPAddress.Any, 0);
-                var request = _discovery.Receive(ref from);
-                Log($"panels: discovery for serial {Encoding.ASCII.GetString(request)} from {from}");
+                var request = await _discovery.ReceiveAsync();
+                Log($"panels: discovery for serial {Encoding.ASCII.GetString(request.Buffer)} from {request.RemoteEndPoint}");
                 foreach (var seat in Seats)
                 {
                     using var reply = new UdpClient(new IPEndPoint(AddressOf(seat), 0));
                     var message = new[] { (byte)seat }.Concat(Encoding.ASCII.GetBytes(Serial)).ToArray();
-                    reply.Send(message, message.Length, from);
+                    reply.Send(message, message.Length, request.RemoteEndPoint);
                 }
             }
         }
