@@ -10,9 +10,7 @@ namespace Olfactometer
 
         public override string ToString()
         {
-            // The joined text is used as a format string, so braces inside Message can make
-            // string.Format throw.
-            return string.Format(Message + " " + Enum.GetName(typeof(DeviceStateSeverity), this.Severity));
+            return Message + " " + Enum.GetName(typeof(DeviceStateSeverity), this.Severity);
         }
     }
 }

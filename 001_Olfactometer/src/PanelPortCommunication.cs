@@ -37,7 +37,7 @@ namespace Olfactometer
         public void ChangeProperty(IPAddress ipaddr, string objectName, string propertyName, string value) 
         {
             // Sends to a host without an open connection are dropped without logging.
-            if (!_connections.ContainsKey(ipaddr.ToString()))
+            if (!_connections.TryGetValue(ipaddr.ToString(), out var connection))
                 return;
 
             // Empty parts are refused because each part is framed by 0x04 separators, and an empty
@@ -58,9 +58,7 @@ namespace Olfactometer
             lst.AddRange(Encoding.UTF8.GetBytes(value));
             lst.Add(0x04);
 
-            // Indexing can still throw KeyNotFoundException if the entry is removed after the
-            // ContainsKey check, for example by a concurrent broadcast.
-            _connections[ipaddr.ToString()].Send(lst.ToArray());
+            connection.Send(lst.ToArray());
         }
         /// <summary>
         /// Connect to a specific panel port of the given seat. This opens
@@ -72,10 +70,9 @@ namespace Olfactometer
         {
             // Only one connection per host address is kept; the old socket is disconnected before
             // it is replaced.
-            if (_connections.ContainsKey(seat.Host.ToString()))
+            if (_connections.TryGetValue(seat.Host.ToString(), out var socket))
             {
                 Logger.Warn("overwriting connection entry, try to close existing tcp connection");
-                TcpSocket socket = _connections[seat.Host.ToString()];
                 try
                 {
                     socket.Disconnect();
@@ -136,10 +133,21 @@ namespace Olfactometer
             {
                 // Binding to the given local address with port 0 picks the network interface the
                 // broadcast leaves by and lets the system choose the port.
-                UdpClient udpClient = new UdpClient(new IPEndPoint(_address, 0));
-                Logger.Info("Sending panel broadcast with serial " + serial);
-                byte[] sendbyte = Encoding.ASCII.GetBytes(serial);
-                udpClient.Send(sendbyte, sendbyte.Length, new IPEndPoint(IPAddress.Broadcast, PanelDiscoverPort));
+                UdpClient udpClient = null;
+                try
+                {
+                    udpClient = new UdpClient(new IPEndPoint(_address, 0));
+                    Logger.Info("Sending panel broadcast with serial " + serial);
+                    byte[] sendbyte = Encoding.ASCII.GetBytes(serial);
+                    udpClient.Send(sendbyte, sendbyte.Length, new IPEndPoint(IPAddress.Broadcast, PanelDiscoverPort));
+                }
+                catch (SocketException ex)
+                {
+                    // No broadcast left (no route, interface down): no seat can reply.
+                    Logger.Error("panel broadcast failed, " + ex.Message);
+                    udpClient?.Close();
+                    return;
+                }
                 
                 // Replies are collected once after a fixed 500 ms; anything arriving later is lost
                 // when the client closes. This continuation is not awaited, so Broadcast completes

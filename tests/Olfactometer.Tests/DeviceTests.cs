@@ -65,6 +65,11 @@ public class DeviceTests : BoardTest
         Thread.Sleep(600);
         Assert.Equal(Motors.MotorStatus.Pending, statuses[0].Status);
         Assert.Contains("no progress", Assert.Single(reports).Message);
+
+        lock (Board.Received) Board.Held.Clear();
+        device.Dilution1.MoveTo(2); // the failed move has left the queue, so this one runs
+        Assert.True(Until(() => At(Board.Actual, 0) == 3200));
+        Assert.True(Until(() => statuses.Any(e => e.Status == Motors.MotorStatus.Success)));
     }
 
     [Fact]
@@ -84,5 +89,7 @@ public class DeviceTests : BoardTest
         device.Outputs.GetAnalogOutput(0);
         Assert.True(Until(() => device.Outputs.Inputs.Single(i => i.Name == "Pressure").Value == 845));
         Assert.NotEqual(845, device.Outputs.Inputs.Single(i => i.Name == "Flow").Value);
+        // a report's text may hold braces
+        Assert.Equal("{x} Warning", new DeviceStateEventArgs { Message = "{x}", Severity = DeviceStateSeverity.Warning }.ToString());
     }
 }

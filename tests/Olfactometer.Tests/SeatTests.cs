@@ -43,6 +43,12 @@ public class SeatTests : BoardTest
         panels.Press(2, 7);
         Assert.True(Until(() => _buttons.Count == 1));
         Assert.Equal((2, 7), (_buttons[0].Seat, _buttons[0].Button));
+
+        // a broadcast that cannot be sent (no IPv4 route from ::1) finds no seat and throws nowhere
+        using var unreachable = new Evo.EvoSeatAggregate(IPAddress.IPv6Loopback);
+        unreachable.DiscoverSeats("EVO-0001");
+        Thread.Sleep(700);
+        Assert.Empty(unreachable.Seats);
     }
 
     [Fact]

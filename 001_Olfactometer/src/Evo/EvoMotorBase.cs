@@ -97,7 +97,7 @@ namespace Olfactometer.Evo
 
         /// <summary>
         /// Caller must hold _lock. The head item stays in the queue while it runs and is removed
-        /// only when the target is reached.
+        /// when the target is reached or the move fails.
         /// </summary>
         protected void HandleQueue()
         {
@@ -177,8 +177,8 @@ namespace Olfactometer.Evo
                 {
                     // still waiting... did it go in the right direction
                     var curDistance = Math.Abs(reply.Value - CurrentTargetMicrosteps);
-                    // A distance that does not shrink (stalled or wrong direction) stops polling
-                    // for good, and the item stays at the head of the queue.
+                    // A distance that does not shrink (stalled or wrong direction) fails the move:
+                    // polling stops, the item leaves the queue and the next queued move starts.
                     if (curDistance < _lastDistance)
                     {
                         // yes, fine
@@ -191,10 +191,11 @@ namespace Olfactometer.Evo
                                     $"{_lastDistance}, board reply {reply.Value}");
                         lock (_lock)
                         {
-                            var step = StepFromPosition(_targetQueue.Peek().TargetMicro) % Segments;
+                            var step = StepFromPosition(_targetQueue.Dequeue().TargetMicro) % Segments;
                             if (step < 0) step += Segments;
                             // wrong direction or turning in cirlces?
                             OnMotorStatusChanged(new MotorStatusEventArgs(Type, step, MotorStatus.Failed));
+                            if (_targetQueue.Count > 0) HandleQueue();
                         }
                         DeviceState?.Invoke(this, new Base.DeviceStateEventArgs
                         {
