@@ -94,7 +94,8 @@ namespace Olfactometer
             }
             else
             {
-                // Thrown after the command queue has already been created and initialised.
+                // The command queue is already connected, so it is released before the throw.
+                CommandQueue.Dispose();
                 throw new ArgumentException($"unknown device variant/type {devRecord.Variant}");
             }
 
@@ -228,8 +229,8 @@ namespace Olfactometer
                 Logger.Info("Disconnecting from device.");
                 VirtualSeatService.Deactivate();
                 // Handlers are detached before the actors and the queue are released, so no actor
-                // can enqueue into a disposed queue. Any exception stops the remaining steps and
-                // is only logged, not rethrown.
+                // can enqueue into a disposed queue. Any exception stops the remaining steps up to
+                // the release below and is only logged, not rethrown.
                 Dilution1.CommandEvent -= CommandQueue.Enqueue;
                 Dilution2.CommandEvent -= CommandQueue.Enqueue;
                 PanelStepper.CommandEvent -= CommandQueue.Enqueue;
@@ -250,15 +251,17 @@ namespace Olfactometer
                 Memory = null;
                 PanelSelect.PanelIndexChanged -= OnPanelIndexChanged;
                 CommandQueue.ActorFeedback -= OnActorFeedback;
-
-                // Disposed only after every CommandEvent subscription to Enqueue has been removed
-                // above.
-                CommandQueue.Dispose();
-                SeatAggregate.Dispose();
             }
             catch (Exception ex)
             {
                 Logger.Error("failed to dispose actors, " + ex.Message);
+            }
+            finally
+            {
+                // Released after the CommandEvent subscriptions to Enqueue were removed above, and
+                // also when a step failed or the device was configured only in part.
+                CommandQueue?.Dispose();
+                SeatAggregate?.Dispose();
             }
         }
     }

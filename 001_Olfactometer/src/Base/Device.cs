@@ -201,6 +201,8 @@ namespace Olfactometer.Base
             }
             else
             {
+                // The command queue is already connected, so it is released before the throw.
+                CommandQueue.Dispose();
                 throw new ArgumentException($"unknown device variant/type {devRecord.Variant}");
             }
             this.PanelStepper = new EvoPanelMotor
@@ -286,7 +288,8 @@ namespace Olfactometer.Base
          }
         /// <summary>
         /// Unhooks the events and disposes the queue and seat aggregate. Any failure is logged and
-        /// not rethrown, so if a step throws, the steps after it are skipped.
+        /// not rethrown, so if a step throws, the unhooking after it is skipped; the queue and seat
+        /// aggregate are released all the same.
         /// </summary>
         public void Disconnect()
         {
@@ -308,12 +311,15 @@ namespace Olfactometer.Base
                 Outputs = null;
                 PanelSelect.PanelIndexChanged -= this.OnPanelIndexChanged;
                 CommandQueue!.ActorFeedback -= OnActorFeedback;
-                CommandQueue.Dispose();
-                this.SeatAggregate.Dispose();
             }
             catch (Exception ex)
             {
                 Logger.Error("failed to dispose actors, " + ex.Message);
+            }
+            finally
+            {
+                CommandQueue?.Dispose();
+                this.SeatAggregate?.Dispose();
             }
           
         }

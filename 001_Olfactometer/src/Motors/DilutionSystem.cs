@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Olfactometer.Data;
 using Olfactometer.Evo;
@@ -39,6 +40,10 @@ public class DilutionSystem
     public int PWMBlank { get; set; }
 
     public int StageDelay { get; set; }
+    /// <summary>
+    /// Cancelled by the next dilution, so a delayed stage that has not moved yet is dropped.
+    /// </summary>
+    private CancellationTokenSource _delayedStage = new CancellationTokenSource();
     private IStepperMotor DilutionMotor1 { get; }
     private IStepperMotor DilutionMotor2 { get; }
     
@@ -111,6 +116,8 @@ public class DilutionSystem
     {
         Logger.Info($"Setting dilution {setting.Detail}, with Delay {StageDelay}," +
                     $" M1-Delay {setting.DelayFirstStage}, M2-Delay {setting.DelaySecondStage}");
+        _delayedStage.Cancel();
+        var stage = _delayedStage = new CancellationTokenSource();
         // PWM is written before any motor starts. A negative PWMValue, or no PWM output, leaves
         // the airflow unchanged.
         if (setting.PWMValue >= 0 && PWMWired >= 0)
@@ -130,10 +137,11 @@ public class DilutionSystem
             if (setting.DelayFirstStage)
             {
                 // Started without being awaited, so DriveTo returns before the delayed move is
-                // issued.
+                // issued; a dilution set meanwhile drops it.
                 new Task(async () =>
                 {
                     await Task.Delay(StageDelay);
+                    if (stage.IsCancellationRequested) return;
                     if (absolute) DilutionMotor1.MoveTo(setting.M1);
                     else
                         DilutionMotor1.MoveToRelative(setting.M1);
@@ -149,6 +157,7 @@ public class DilutionSystem
                 new Task(async () =>
                 {
                     await Task.Delay(StageDelay);
+                    if (stage.IsCancellationRequested) return;
                     if (absolute)
                         DilutionMotor2.MoveTo(setting.M2);
                     else

@@ -105,8 +105,8 @@ public abstract class PanelSelectBase
     ///</summary>
     public PanelMotorMapping PeekNext(MovementDirection dir)
     {
-        var direction = dir == MovementDirection.Clockwise ? 1 : -1;//if moveDirection = 0 (Up) ? direction = 1 : moveDirection != 0 (Down) ? direction = -1;
-        // With 4 mappings at index 0 moving Down, -1 % 4 = -1, corrected to 3.
+        var direction = dir == MovementDirection.Clockwise ? 1 : -1;//Clockwise ? direction = 1 : Counterclockwise ? direction = -1;
+        // With 4 mappings at index 0 moving Counterclockwise, -1 % 4 = -1, corrected to 3.
         var nextIndex = (PanelIndex +  direction) % PanelMotorMappings.Count;
 
         if (nextIndex < 0)
