@@ -189,6 +189,8 @@ namespace Olfactometer.Evo
                     {
                         Logger.Warn($"{Name} no progress, target {CurrentTargetMicrosteps}, current/last distance {curDistance}" +
                                     $"{_lastDistance}, board reply {reply.Value}");
+                        // HandleQueue below moves CurrentTargetMicrosteps on to the next queued move.
+                        var failedTarget = CurrentTargetMicrosteps;
                         lock (_lock)
                         {
                             var step = StepFromPosition(_targetQueue.Dequeue().TargetMicro) % Segments;
@@ -199,7 +201,7 @@ namespace Olfactometer.Evo
                         }
                         DeviceState?.Invoke(this, new Base.DeviceStateEventArgs
                         {
-                            Message = $"{Name} makes no progress towards {CurrentTargetMicrosteps}, at {reply.Value}",
+                            Message = $"{Name} makes no progress towards {failedTarget}, at {reply.Value}",
                             Severity = Base.DeviceStateSeverity.Warning
                         });
 
