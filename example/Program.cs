@@ -8,7 +8,7 @@ using Olfactometer.Data;
 using Olfactometer.Motors;
 using Olfactometer.PowerOutputs;
 
-var path = args.Length > 0 ? args[0] : Path.Combine("002_VirtualDevice", "src", "Properties", "evo.json");
+var path = args.Length > 0 ? args[0] : Path.Combine("VirtualDevice", "src", "Properties", "evo.json");
 var record = JsonConvert.DeserializeObject<DeviceRecord>(File.ReadAllText(path));
 Console.WriteLine($"device record {record}");
 
