@@ -192,8 +192,8 @@ namespace VirtualDevice
         /// Slots 0, 1 and 2 back Motor1Pos, Motor2Pos and PanelMotor in that order.
         /// </summary>
         private readonly int[] _motorPosition = new int[3];
-        public int[] RAM { get; } = new int[56];
-        public int[] ROM { get; } = new int[56];
+        public int[] RAM { get; } = new int[Olfactometer.Evo.EvoMemory.CellCount];
+        public int[] ROM { get; } = new int[Olfactometer.Evo.EvoMemory.CellCount];
         public System.Collections.Generic.List<OutputViewModel> Outputs { get; private set; } = new System.Collections.Generic.List<OutputViewModel>();
 
         public System.Collections.Generic.List<AnalogInViewModel> AnalogInputs { get; private set; } = new System.Collections.Generic.List<AnalogInViewModel>();
