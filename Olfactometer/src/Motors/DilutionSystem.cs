@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Olfactometer.Data;
 using Olfactometer.Evo;
+using Olfactometer.PowerOutputs;
 using log4net;
 
 namespace Olfactometer.Motors;
@@ -68,7 +69,7 @@ public class DilutionSystem
         DilutionMotor2 = dm2;
         Outputs = outputs;
 
-        if (Outputs.GetOutputByName("PWM", out var output))
+        if (Outputs.GetOutputByName(StandardOutputNames.PWM, out var output))
         {
             PWMWired = output;
             Logger.Info($"Dilution System with PWM-Out {PWMWired}");
