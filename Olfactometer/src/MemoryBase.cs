@@ -71,8 +71,8 @@ namespace Olfactometer
         /// read cell from memory
         /// </summary>
         /// <param name="cell">cell index</param>
-        /// <param name="memLocl">memory location to read from</param>
-        public abstract void ReadCell(int cell, MemoryLocation memLocl);
+        /// <param name="memLoc">memory location to read from</param>
+        public abstract void ReadCell(int cell, MemoryLocation memLoc);
 
         /// <summary>
         /// Raised the memory read event

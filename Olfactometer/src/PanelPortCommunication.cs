@@ -49,16 +49,16 @@ namespace Olfactometer
             }
 
             // Frame layout is 0x04 name 0x04 property 0x04 value 0x04, each part encoded as UTF-8.
-            var lst = new List<byte>();
-            lst.Add(0x04);
-            lst.AddRange(Encoding.UTF8.GetBytes(objectName));
-            lst.Add(0x04);
-            lst.AddRange(Encoding.UTF8.GetBytes(propertyName));
-            lst.Add(0x04);
-            lst.AddRange(Encoding.UTF8.GetBytes(value));
-            lst.Add(0x04);
+            var frame = new List<byte>();
+            frame.Add(0x04);
+            frame.AddRange(Encoding.UTF8.GetBytes(objectName));
+            frame.Add(0x04);
+            frame.AddRange(Encoding.UTF8.GetBytes(propertyName));
+            frame.Add(0x04);
+            frame.AddRange(Encoding.UTF8.GetBytes(value));
+            frame.Add(0x04);
 
-            connection.Send(lst.ToArray());
+            connection.Send(frame.ToArray());
         }
         /// <summary>
         /// Connect to a specific panel port of the given seat. This opens
@@ -158,15 +158,15 @@ namespace Olfactometer
                     Logger.Info(string.Format("UDP client has {0} bytes available.", udpClient.Available));
                     while (udpClient.Available > 0)
                     {
-                        var rest = new IPEndPoint(IPAddress.Any, 0);
+                        var remote = new IPEndPoint(IPAddress.Any, 0);
                         try
                         {
-                            var retmsg = udpClient.Receive(ref rest);
+                            var retmsg = udpClient.Receive(ref remote);
                             // The reply format is one seat byte followed by the serial in ASCII.
                             int seat = retmsg[0];
-                            var replySerial = Encoding.ASCII.GetString(retmsg.Skip(1).ToArray<byte>());
+                            var replySerial = Encoding.ASCII.GetString(retmsg.Skip(1).ToArray());
                             Logger.Info(string.Format("Broadcast reply from {0}, Seat = {1}", replySerial, seat));
-                            OnBroadcastReplyEvent(new BroadcastReplyEventArgs(rest.Address, replySerial, seat));
+                            OnBroadcastReplyEvent(new BroadcastReplyEventArgs(remote.Address, replySerial, seat));
                         }
                         catch (Exception ex)
                         {

@@ -20,8 +20,8 @@ namespace Olfactometer.Data
             var ret = new Dictionary<int, SingleCalibration>();
             // Entries with a duplicate ID overwrite earlier ones, so the last one wins. Null
             // Json_Data makes the deserializer throw.
-            var cll = JsonConvert.DeserializeObject<List<SingleCalibration>>(Json_Data);
-            foreach (var sc in cll)
+            var calibrations = JsonConvert.DeserializeObject<List<SingleCalibration>>(Json_Data);
+            foreach (var sc in calibrations)
             {
                 ret[sc.Id] = sc;
             }

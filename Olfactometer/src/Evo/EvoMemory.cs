@@ -22,10 +22,10 @@ namespace Olfactometer.Evo
             if (memLoc == MemoryLocation.EEPROM) Send(TMCL_COMMAND.STORE_GLOBAL_PARAMETER, cell);
         }
 
-        public override void ReadCell(int cell, MemoryLocation memLocl)
+        public override void ReadCell(int cell, MemoryLocation memLoc)
         {
             if (!CheckAccess(cell)) return;
-            if (memLocl == MemoryLocation.EEPROM) Send(TMCL_COMMAND.RESTORE_GLOBAL_PARAMETER, cell);
+            if (memLoc == MemoryLocation.EEPROM) Send(TMCL_COMMAND.RESTORE_GLOBAL_PARAMETER, cell);
             Send(TMCL_COMMAND.GET_GLOBAL_PARAMETER, cell, 0, e =>
             {
                 _memory[cell] = e.Reply.Value;

@@ -103,9 +103,8 @@ namespace Olfactometer.Evo
         {
             Debug.Assert(Monitor.IsEntered(_lock));
 
-            MotorQueueItem tqi;
             // if this is the first thing in queue  
-            tqi = _targetQueue.Peek();
+            var tqi = _targetQueue.Peek();
             // The target may be negative (inverted flow or backward panel moves), so the step is
             // folded into 0..Segments-1; for example -2 with 6 segments gives 4.
             var curStep = StepFromPosition(tqi.TargetMicro) % Segments;
@@ -255,7 +254,7 @@ namespace Olfactometer.Evo
         /// </summary>
         void ResetZero()
         {
-            var aParam = new TMCLCommand
+            var leavePositionMode = new TMCLCommand
             {
                 CommandID = TMCL_COMMAND.SET_AXIS_PARAMETER, // 5
                 Type = 138,
@@ -263,7 +262,7 @@ namespace Olfactometer.Evo
                 Value = 2
             };
 
-            var posQuery = new TMCLCommand
+            var clearActualPosition = new TMCLCommand
             {
                 CommandID = TMCL_COMMAND.SET_AXIS_PARAMETER,
                 Type = 1,
@@ -271,7 +270,7 @@ namespace Olfactometer.Evo
                 Value = 0
             };
 
-            var mvTo = new TMCLCommand
+            var clearTargetPosition = new TMCLCommand
             {
                 CommandID = TMCL_COMMAND.SET_AXIS_PARAMETER, // 5
                 Type = 0,
@@ -279,7 +278,7 @@ namespace Olfactometer.Evo
                 Value = 0
             };
 
-            var posQuery2 = new TMCLCommand
+            var enterPositionMode = new TMCLCommand
             {
                 CommandID = TMCL_COMMAND.SET_AXIS_PARAMETER, // 5
                 Type = 138,
@@ -287,10 +286,10 @@ namespace Olfactometer.Evo
                 Value = 0
             };
             
-            OnCommandEvent(new CommandEventArgs(aParam));
-            OnCommandEvent(new CommandEventArgs(posQuery));
-            OnCommandEvent(new CommandEventArgs(mvTo));
-            OnCommandEvent(new CommandEventArgs(posQuery2)); // enter position mode
+            OnCommandEvent(new CommandEventArgs(leavePositionMode));
+            OnCommandEvent(new CommandEventArgs(clearActualPosition));
+            OnCommandEvent(new CommandEventArgs(clearTargetPosition));
+            OnCommandEvent(new CommandEventArgs(enterPositionMode)); // enter position mode
             PositionMicroSteps = PositionSteps = 0;
             Logger.Debug("Reset " + Name + " to zero position.");
         }

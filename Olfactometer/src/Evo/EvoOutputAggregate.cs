@@ -11,14 +11,14 @@ namespace Olfactometer.Evo
 	    /// Analog read requests are queued in send order; each GET_OUTPUT reply is matched to the
 	    /// oldest pending request, so this depends on replies arriving in that order.
 	    /// </summary>
-	    private ConcurrentQueue<int> _queue = new ConcurrentQueue<int>();
+	    private ConcurrentQueue<int> _pendingInputWires = new ConcurrentQueue<int>();
 
 	    public override void SetOutput(int which, bool newState)
         {
-            var found = HasOutput(which);
+            var found = FindOutput(which);
             if (found != null)
             {
-                if (found.Name == "PWM")
+                if (found.Name == StandardOutputNames.PWM)
                 {
                     Logger.Info($"PWM, set state to {newState}");
                 }
@@ -36,7 +36,7 @@ namespace Olfactometer.Evo
 	    /// </summary>
 	    public override void GetAnalogOutput(int which)
 	    {
-            var found = HasInput(which);
+            var found = FindInput(which);
             if (found != null)
             {
                 // EvoMotherBoard -- GET_OUTPUT ... 
@@ -48,7 +48,7 @@ namespace Olfactometer.Evo
                     MotorOrBank = 5,
                     Value = 0
                 };
-                _queue.Enqueue(which);
+                _pendingInputWires.Enqueue(which);
                 OnCommandEvent(new CommandEventArgs(cmd, this, OnActorFeedBack)); // registers for feedback
             }
             else
@@ -80,7 +80,7 @@ namespace Olfactometer.Evo
             {
                 Logger.Debug($"received input feedback with value {e.Reply.Value}");
                 int inputWire;
-                if (_queue.TryDequeue(out inputWire))
+                if (_pendingInputWires.TryDequeue(out inputWire))
                 {
                     Logger.Debug($"dequeued request for input wire {inputWire}");
                     var input = Inputs.FirstOrDefault(inp => inp.Wired == inputWire);
@@ -99,7 +99,7 @@ namespace Olfactometer.Evo
 
 	    public override void ToggleOutput(int which)
 	    {
-	        var found = HasOutput(which);
+	        var found = FindOutput(which);
 
             // Toggling starts from the cached State, which can differ from the hardware if a
             // command was not carried out.
@@ -114,14 +114,14 @@ namespace Olfactometer.Evo
 		/// Returns the output struct with the specified wire number.
 		/// </summary>
 		///<param name="num">The wire number you want the Output for</param>
-        ///<return>an instance of OutputState or null if not found</return>
+        ///<return>an instance of Output or null if not found</return>
 		///<since>0.1</since>
-		private Output HasOutput(int num)
+		private Output FindOutput(int num)
 		{
 			return Outputs.FirstOrDefault(x => x.Wired == num);
 		}
 
-		private AnalogInput HasInput(int num)
+		private AnalogInput FindInput(int num)
 		{
 			return Inputs.FirstOrDefault(x => x.Wired == num);
 		}

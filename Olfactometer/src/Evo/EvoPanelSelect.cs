@@ -15,29 +15,29 @@ namespace Olfactometer.Evo
         /// </summary>
         public override void Setup(Data.DeviceRecord deviceRecord) => Setup(deviceRecord.PanelCount, deviceRecord.Type);
 
-        public void Setup(int pCount, string deviceType)
+        public void Setup(int panelCount, string deviceType)
         {
             PanelMotorMappings.Clear();
-            Logger.Info($"PanelCount changed to {pCount}, device type is {deviceType}, remapping seats");
+            Logger.Info($"PanelCount changed to {panelCount}, device type is {deviceType}, remapping seats");
             // For the EVOLUTION variant, panel counts other than 2, 4 or 6 add no mappings and
             // raise no error.
             if (deviceType.Equals(Data.DeviceVariant.Evolution.ToString(), StringComparison.InvariantCultureIgnoreCase))
             {
-                if (pCount == 2)
+                if (panelCount == 2)
                 {
                     // Each entry is sample seat, reference seat, motor position (seat 0 faces seat
                     // 1 at position 0); the list order also sets the sequence MoveNext steps through.
                     PanelMotorMappings.Add(new PanelMotorMapping(sample: 0, reference: 1, motor: 0));
                     PanelMotorMappings.Add(new PanelMotorMapping(sample: 1, reference: 0, motor: 3));
                 }
-                else if (pCount == 4)
+                else if (panelCount == 4)
                 {
                     PanelMotorMappings.Add(new PanelMotorMapping(sample: 0, reference: 1, motor: 0));
                     PanelMotorMappings.Add(new PanelMotorMapping(sample: 2, reference: 3, motor: 1));
                     PanelMotorMappings.Add(new PanelMotorMapping(sample: 1, reference: 0, motor: 3));
                     PanelMotorMappings.Add(new PanelMotorMapping(sample: 3, reference: 2, motor: 4));
                 }
-                else if (pCount == 6)
+                else if (panelCount == 6)
                 {
                     PanelMotorMappings.Add(new PanelMotorMapping(sample: 0, reference: 1, motor: 0));
                     PanelMotorMappings.Add(new PanelMotorMapping(sample: 2, reference: 3, motor: 1));

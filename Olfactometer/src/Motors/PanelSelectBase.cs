@@ -46,9 +46,9 @@ public abstract class PanelSelectBase
     public PanelMotorMapping GetRandomMapping()
     {
         // Only valid mappings are drawn from.
-        var mapSorted = PanelMotorMappings.Where(pmp => pmp.Valid).ToList();
-        var randomIndex = _rng.Next(0, mapSorted.Count);
-        return mapSorted[randomIndex];
+        var validMappings = PanelMotorMappings.Where(pmp => pmp.Valid).ToList();
+        var randomIndex = _rng.Next(0, validMappings.Count);
+        return validMappings[randomIndex];
     }
 
     public PanelMotorMapping GetMappingForSeat(int seat)
@@ -105,7 +105,7 @@ public abstract class PanelSelectBase
     ///</summary>
     public PanelMotorMapping PeekNext(MovementDirection dir)
     {
-        var direction = dir == MovementDirection.Clockwise ? 1 : -1;//Clockwise ? direction = 1 : Counterclockwise ? direction = -1;
+        var direction = dir == MovementDirection.Clockwise ? 1 : -1;
         // With 4 mappings at index 0 moving Counterclockwise, -1 % 4 = -1, corrected to 3.
         var nextIndex = (PanelIndex +  direction) % PanelMotorMappings.Count;
 
