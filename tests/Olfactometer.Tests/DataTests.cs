@@ -23,7 +23,7 @@ public class DataTests
         Assert.Equal(6, record.PanelCount);
         Assert.Equal(2, record.PanelPortVersion);
 
-        record.Type = "Evolution 8-Seat";
+        record.Type = DeviceRecord.EvolutionEightSeatTypeString;
         Assert.Equal(Data.DeviceVariant.EvolutionEightSeat, record.Variant);
         record.Type = "Evo";
         Assert.Equal(Data.DeviceVariant.Unknown, record.Variant);

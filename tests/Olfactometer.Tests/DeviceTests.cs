@@ -38,7 +38,7 @@ public class DeviceTests : BoardTest
         await Assert.ThrowsAsync<FormatException>(() => new Base.Device().ConfigureEvo(record, bindTarget: IPAddress.Loopback));
 
         record = Record();
-        record.Type = "TO9 Evolution";
+        record.Type = Data.DeviceRecord.TO9EvolutionTypeString;
         await Assert.ThrowsAsync<ArgumentException>(() => new Olfactometer.Device().ConfigureEvo(record, IPAddress.Loopback));
         await Assert.ThrowsAsync<ArgumentException>(() => new Base.Device().ConfigureEvo(record, bindTarget: IPAddress.Loopback));
         record.Type = "Evo";

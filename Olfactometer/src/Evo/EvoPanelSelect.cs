@@ -47,7 +47,7 @@ namespace Olfactometer.Evo
                     PanelMotorMappings.Add(new PanelMotorMapping(sample: 5, reference: 4, motor: 5));
                 }
             }
-            else if (deviceType.Equals("TO8 Evolution", StringComparison.InvariantCultureIgnoreCase))
+            else if (deviceType.Equals(Data.DeviceRecord.TO8EvolutionTypeString, StringComparison.InvariantCultureIgnoreCase))
             {
                 PanelMotorMappings.Add(new PanelMotorMapping(0, 1, 0));
                 PanelMotorMappings.Add(new PanelMotorMapping(2, 3, 1));
